@@ -3,7 +3,7 @@ using ZalveRio.Text;
 
 namespace ZalveRio.Controls;
 
-public class DiffPane : Control
+public class DiffPane : ScaledControl
 {
     /// <summary>
     /// NoPrefix keeps '&amp;' in source text from being drawn as a mnemonic underline;

@@ -6,7 +6,7 @@ using ZalveRio.Text;
 
 namespace ZalveRio.Controls;
 
-public class DiffViewer : Control
+public class DiffViewer : ScaledControl
 {
   // Lines of unchanged text shown before and after a difference when only
   // the changes are shown.

@@ -12,7 +12,7 @@ namespace ZalveRio.Controls;
 /// Les deux lignes se déroulent avec une barre de défilement horizontale commune ; les blancs compensateurs
 /// permettent d'aligner visuellement les différences locales.
 /// </summary>
-public class LineDetailView : Control
+public class LineDetailView : ScaledControl
 {
     /// <summary>
     /// Set through the Viewer property, which unhooks the old StateChanged handler before hooking
@@ -474,7 +474,7 @@ internal static class NativeCaret
 
     public static void Create(Control owner, int width, int height)
     {
-        CreateCaret(owner.Handle, nint.Zero, width, height);
+        CreateCaret(owner.Handle, IntPtr.Zero, width, height);
         ShowCaret(owner.Handle);
     }
 

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace ZalveRio.Controls;
 
 /// <summary>Mini-carte des différences : vue d'ensemble du fichier et aller-retour d'un clic.</summary>
-public class OverviewBar : Control
+public class OverviewBar : ScaledControl
 {
     private readonly DiffViewer viewer;
 
