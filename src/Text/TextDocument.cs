@@ -76,32 +76,10 @@ public class TextDocument
     }
 
     /// <summary>Takes back the last undo step; returns the caret to show, or null when there is none.</summary>
-    public TextPosition? Undo()
-    {
-        if (undoSteps.Count == 0)
-            return null;
-        var step = undoSteps[^1];
-        undoSteps.RemoveAt(undoSteps.Count - 1);
-        redoSteps.Add(step);
-        for (int i = step.Edits.Count - 1; i >= 0; i--)
-            Swap(step.Edits[i].Line, step.Edits[i].Inserted, step.Edits[i].Removed);
-        OnHistoryMoved();
-        return step.CaretBefore;
-    }
+    public TextPosition? Undo() => MoveStep(undoSteps, redoSteps, true);
 
     /// <summary>Makes the last undone step again; returns the caret to show, or null when there is none.</summary>
-    public TextPosition? Redo()
-    {
-        if (redoSteps.Count == 0)
-            return null;
-        var step = redoSteps[^1];
-        redoSteps.RemoveAt(redoSteps.Count - 1);
-        undoSteps.Add(step);
-        foreach (var edit in step.Edits)
-            Swap(edit.Line, edit.Removed, edit.Inserted);
-        OnHistoryMoved();
-        return step.CaretAfter;
-    }
+    public TextPosition? Redo() => MoveStep(redoSteps, undoSteps, false);
 
     public void ClearRedo() => redoSteps.Clear();
 
@@ -158,11 +136,21 @@ public class TextDocument
         lines.InsertRange(line, replacement);
     }
 
-    private void OnHistoryMoved()
+    /// <summary>Moves the last step of one history to the other, taking it back or making it again.</summary>
+    private TextPosition? MoveStep(List<UndoStep> from, List<UndoStep> to, bool undo)
     {
+        if (from.Count == 0)
+            return null;
+        var step = from[^1];
+        from.RemoveAt(from.Count - 1);
+        to.Add(step);
+        // Undone edits are taken back last first.
+        foreach (var (line, removed, inserted) in undo ? Enumerable.Reverse(step.Edits) : step.Edits)
+            Swap(line, undo ? inserted : removed, undo ? removed : inserted);
         mergeOpen = false;
         IsModified = true;
         Changed?.Invoke(this, EventArgs.Empty);
+        return undo ? step.CaretBefore : step.CaretAfter;
     }
 
     /// <summary>One undo step: the edits it merged, in the order they were made.</summary>
