@@ -9,7 +9,6 @@ public class TextTests
     {
         var document = new TextDocument();
         document.ReplaceLines(0, 1, lines);
-        document.BreakUndoMerge();
         return document;
     }
 

@@ -81,7 +81,6 @@ public class ViewerTests
     {
         var viewer = Viewer(["a", "b", "c", "d"], ["A", "B", "C", "D"]);
 
-        viewer.RightPane.Focus();
         viewer.SetActivePane(viewer.RightPane);
         viewer.RightPane.MoveCaret(new TextPosition(1, 0), false);
         viewer.RightPane.MoveCaret(new TextPosition(3, 0), true);
