@@ -216,16 +216,18 @@ public class DiffPane : ScaledControl
         viewer.Redo();
     }
 
-    public void Copy()
+    public bool Copy()
     {
         if (!HasSelection)
-            return;
+            return false;
         try
         {
             Clipboard.SetText(Document.GetText(SelectionStart, SelectionEnd));
+            return true;
         }
         catch (System.Runtime.InteropServices.ExternalException)
         {
+            return false;
         }
     }
 
@@ -233,8 +235,8 @@ public class DiffPane : ScaledControl
     {
         if (!HasSelection)
             return;
-        Copy();
-        DeleteSelection();
+        if (Copy())
+            DeleteSelection();
     }
 
     private void Paste()
