@@ -489,7 +489,7 @@ public class DiffPane : ScaledControl
 
     // --- mouse ---------------------------------------------------------
 
-    private (int viewRow, TextPosition position) HitTest(Point point)
+    private (int diffRow, TextPosition position) HitTest(Point point)
     {
         var rows = viewer.Result.Rows;
         int viewRow = viewer.TopRow + (int)Math.Floor((double)point.Y / viewer.LineHeight);
@@ -526,7 +526,7 @@ public class DiffPane : ScaledControl
             return;
         }
         Focus();
-        var (viewRow, position) = HitTest(e.Location);
+        var (diffRow, position) = HitTest(e.Location);
         if (e.Clicks == 2)
             SelectWord(position);
         else if (e.X < GutterWidth)
@@ -541,7 +541,7 @@ public class DiffPane : ScaledControl
         else
             MoveCaret(position, ModifierKeys.HasFlag(Keys.Shift));
         desiredColumn = -1;
-        viewer.SelectRow(viewRow);
+        viewer.SelectRow(diffRow);
         // A double click's second click also runs OnMouseDown, which would clear the
         // just-made selection; keep dragging off as well.
         dragging = e.Clicks == 1;
@@ -549,12 +549,12 @@ public class DiffPane : ScaledControl
 
     private void ShowBlockMenu(Point location)
     {
-        int viewRow = HitTest(location).viewRow;
+        int diffRow = HitTest(location).diffRow;
         // Right-clicking inside the current selection's rows shows the menu for that selection;
         // otherwise a block under the pointer becomes the selection first.
-        if (viewer.SelectionRows(this) is var (first, last) && viewRow >= first && viewRow <= last)
+        if (viewer.SelectionRows(this) is var (first, last) && diffRow >= first && diffRow <= last)
             blockMenu.Show(this, location);
-        else if (viewer.Result.BlockAtRow(viewRow) >= 0)
+        else if (viewer.Result.BlockAtRow(diffRow) >= 0)
         {
             // The text selection is dropped so that the menu acts on the clicked block, as a left
             // click on the block would.
@@ -563,7 +563,7 @@ public class DiffPane : ScaledControl
                 anchor = caret;
                 Invalidate();
             }
-            viewer.SelectRow(viewRow);
+            viewer.SelectRow(diffRow);
             blockMenu.Show(this, location);
         }
     }
@@ -652,7 +652,7 @@ public class DiffPane : ScaledControl
         int lineHeight = viewer.LineHeight;
         int gutterWidth = GutterWidth;
         int textLeft = TextLeft;
-        int separatorHeight = LogicalToDeviceUnits(4);
+        int markerWidth = LogicalToDeviceUnits(4);
         int width = ClientSize.Width;
         // Two extra columns cover a partly visible character at each edge; for example, a 700 px
         // text area at 8 px per character draws 87 + 2 = 89 columns.
@@ -678,7 +678,7 @@ public class DiffPane : ScaledControl
                 using (var filler = new SolidBrush(DiffColors.Filler))
                     g.FillRectangle(filler, band);
                 if (row.Kind != DiffKind.Equal)
-                    FillRect(g, DiffColors.Marker(row.Kind), new Rectangle(0, y, separatorHeight, lineHeight));
+                    FillRect(g, DiffColors.Marker(row.Kind), new Rectangle(0, y, markerWidth, lineHeight));
                 continue;
             }
             int line = row.Line(Side);
@@ -686,7 +686,7 @@ public class DiffPane : ScaledControl
             if (row.Kind != DiffKind.Equal)
             {
                 FillRect(g, DiffColors.RowBack(row.Kind), band);
-                FillRect(g, DiffColors.Marker(row.Kind), new Rectangle(0, y, separatorHeight, lineHeight));
+                FillRect(g, DiffColors.Marker(row.Kind), new Rectangle(0, y, markerWidth, lineHeight));
             }
             if (row.Kind == DiffKind.Modified)
             {
