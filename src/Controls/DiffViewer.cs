@@ -60,10 +60,10 @@ public class DiffViewer : ScaledControl
     TextFont = new Font("Consolas", 10);
     // Measuring 100 letters and dividing keeps the fractional width; a single letter would round,
     // and the error would grow along a long line.
-    var single = TextRenderer.MeasureText(new string('M', 100), TextFont,
+    var sample = TextRenderer.MeasureText(new string('M', 100), TextFont,
       new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
-    CharWidth = single.Width / 100f;
-    LineHeight = single.Height + 1;
+    CharWidth = sample.Width / 100f;
+    LineHeight = sample.Height + 1;
 
     LeftDocument = new TextDocument();
     RightDocument = new TextDocument();
@@ -196,9 +196,9 @@ public class DiffViewer : ScaledControl
     {
       // Each pane's width minus its own gutter, so columns stay aligned when the two gutters
       // differ.
-      var areas = Math.Min(LeftPane.ClientSize.Width - LeftPane.TextLeft,
+      var textWidth = Math.Min(LeftPane.ClientSize.Width - LeftPane.TextLeft,
         RightPane.ClientSize.Width - RightPane.TextLeft);
-      return Math.Max(1, (int)(areas / CharWidth));
+      return Math.Max(1, (int)(textWidth / CharWidth));
     }
   }
 

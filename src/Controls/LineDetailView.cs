@@ -422,10 +422,10 @@ public class LineDetailView : ScaledControl
         x = textLeft - leftColumn * CharWidth;
         foreach (var segment in Segments(side))
         {
-            float spaceWidth = x + segment.Width * CharWidth;
-            if (segment.Text.Length > 0 && spaceWidth >= textLeft && x <= ClientSize.Width)
+            float segmentEnd = x + segment.Width * CharWidth;
+            if (segment.Text.Length > 0 && segmentEnd >= textLeft && x <= ClientSize.Width)
                 TextRenderer.DrawText(g, segment.Text, Font, new Point((int)Math.Round(x), y), DiffColors.Text, TextFlags);
-            x = spaceWidth;
+            x = segmentEnd;
         }
         g.ResetClip();
     }

@@ -48,14 +48,14 @@ public class OverviewBar : ScaledControl
         }
         using var fill = new SolidBrush(Color.FromArgb(40, DiffColors.CurrentBlockBorder));
         using var border = new Pen(DiffColors.CurrentBlockBorder);
-        float y2 = viewer.TopRow * scale;
+        float frameTop = viewer.TopRow * scale;
         // The frame of the visible area is at least four pixels high so it stays easy to grab on
         // long files.
-        float h2 = Math.Max(Math.Min(viewer.VisibleRows, rows) * scale, 4);
-        g.FillRectangle(fill, 0, y2, ClientSize.Width - 1, h2);
+        float frameHeight = Math.Max(Math.Min(viewer.VisibleRows, rows) * scale, 4);
+        g.FillRectangle(fill, 0, frameTop, ClientSize.Width - 1, frameHeight);
         // The border height is cut so its bottom edge stays inside the control when the view
         // reaches the end.
-        g.DrawRectangle(border, 0, y2, ClientSize.Width - 1, Math.Min(h2, height - y2 - 1));
+        g.DrawRectangle(border, 0, frameTop, ClientSize.Width - 1, Math.Min(frameHeight, height - frameTop - 1));
     }
 
     private static void FillColumn(Graphics g, Color color, float x, float y, float width, float height)
