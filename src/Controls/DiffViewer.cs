@@ -555,8 +555,7 @@ public class DiffViewer : ScaledControl
       return;
     var (first, last) = range;
     var other = from == Side.Left ? Side.Right : Side.Left;
-    var source = LinesInRows(from, first, last);
-    var (fromLine, fromCount) = source;
+    var (fromLine, fromCount) = LinesInRows(from, first, last);
     var (toLine, toCount) = LinesInRows(other, first, last);
     // The lines are copied out first because ReplaceLines changes the other document, and that can
     // recompare and replace Result.
