@@ -372,7 +372,7 @@ public class DiffPane : ScaledControl
         // Alt combinations are not handled here, so the menu and the Alt+Left/Right copy shortcuts
         // still receive them.
         if (e.Alt)
-            return;   // Alt leaves to the main menu and the copy shortcuts
+            return;
         bool shift = e.Shift;
         bool ctrl = e.Control;
         bool handled = true;
@@ -501,7 +501,7 @@ public class DiffPane : ScaledControl
         // A filler row whose line index is past the document end maps to the end position, so
         // clicking below the text puts the caret after the last character.
         if (line >= Document.LineCount)
-            return (diffRow, Document.EndPosition);   // filler row: after the last line
+            return (diffRow, Document.EndPosition);
         // A row without this side's text still carries a line index; the click lands at that
         // line's column 0 instead of measuring text.
         if (!row.Has(Side))
@@ -558,7 +558,7 @@ public class DiffPane : ScaledControl
         {
             // The text selection is dropped so that the menu acts on the clicked block, as a left
             // click on the block would.
-            if (HasSelection)   // like clicking the block: the caret discards the focus pane's selection
+            if (HasSelection)
             {
                 anchor = caret;
                 Invalidate();

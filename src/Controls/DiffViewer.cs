@@ -228,7 +228,7 @@ public class DiffViewer : ScaledControl
   // rows when only the changes are shown.
   public int ViewRowCount => viewRows?.Length ?? Result.Rows.Length;
 
-  // The row of diff.Rows that is shown at the given screen row.
+  // The row of Result.Rows that is shown at the given screen row.
   public int DiffRowAt(int viewRow) =>
     viewRows is null ? viewRow : viewRows[viewRow];
 
@@ -241,7 +241,7 @@ public class DiffViewer : ScaledControl
     return viewRowOfDiffRow[Math.Clamp(diffRow, 0, viewRowOfDiffRow.Length - 1)];
   }
 
-  // Whether the given row of diff.Rows is shown on screen: only when all
+  // Whether the given row of Result.Rows is shown on screen: only when all
   // rows are shown, or when it lies inside a block of differences or the
   // few rows of context around that block.
   public bool IsShown(int diffRow)
@@ -389,7 +389,7 @@ public class DiffViewer : ScaledControl
     }
   }
 
-  // Makes the difference at the given row of diff.Rows the active one.
+  // Makes the difference at the given row of Result.Rows the active one.
   public void SelectRow(int row)
   {
     var block = Result.BlockAtRow(row);
@@ -517,7 +517,7 @@ public class DiffViewer : ScaledControl
     redoOrder.RemoveAll(s => s == side);
   }
 
-  // The rows a copy acts on: first..last from diff.Rows in the active pane
+  // The rows a copy acts on: first..last from Result.Rows in the active pane
   // when it has a selection, else the lines of the current difference.
   public bool CanCopy => CopyRange is not null;
 
